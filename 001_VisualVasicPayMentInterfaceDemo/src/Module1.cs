@@ -199,7 +199,7 @@ private static string Md5Encryption(ref Dictionary<string, string> dic)
 
     // The access token is appended after the sorted fields rather than sorted in with them, so the
     // hashed text ends "...&access_token=<token>" whatever the field names are.
-    sb.Append("access_token=xxxxxxxxxxxxxxxxxxxxxxxxxxxxxxx");
+    sb.Append("access_token=" + token);
 
     var md5 = MD5.Create();
     byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(sb.ToString()));
