@@ -82,7 +82,7 @@ namespace VisualVasicPayMentInterfaceDemo
                 { "terminal_trace", Guid.NewGuid().ToString("N") },
                 { "terminal_time", DateTime.Now.ToString("yyyyMMddHHmmss") },
                 { "total_fee", "1" },
-                { "open_id", merchantno }
+                { "open_id", "xxxxxxxxxxxxxxxxxxxxxx" }
             };
             dictionary.Add("key_sign", Md5Encryption(ref dictionary));
             string result = HttpPost(url + "/pay/110/jspay", ref dictionary);
@@ -230,12 +230,12 @@ private static string HttpPost(string postUrl, ref Dictionary<string, string> di
         // so the posted fields and the hashed fields match.
         byte[] bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(dictionary));
         httpWebRequest.ContentLength = bytes.LongLength;
-        var requestStream = httpWebRequest.GetRequestStream();
+        using var requestStream = httpWebRequest.GetRequestStream();
         requestStream.Write(bytes, 0, bytes.Length);
         requestStream.Close();
-        var httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+        using var httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
         var responseStream = httpWebResponse.GetResponseStream();
-        var streamReader = new StreamReader(responseStream, Encoding.UTF8);
+        using var streamReader = new StreamReader(responseStream, Encoding.UTF8);
         text = streamReader.ReadToEnd();
         httpWebResponse.Close();
         streamReader.Close();
@@ -245,9 +245,9 @@ private static string HttpPost(string postUrl, ref Dictionary<string, string> di
     catch (Exception)
     {
         // Any failure, whether in connecting, timing out or getting an error status from
-        // GetResponse, is turned into an empty string, so callers cannot tell a failure from an
-        // empty reply.
-        result = "";
+        // GetResponse, is turned into null, which no reply can be, so callers can tell a failure
+        // from an empty reply.
+        result = null;
     }
     return result;
 }

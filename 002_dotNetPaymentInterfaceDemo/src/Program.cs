@@ -117,7 +117,7 @@ namespace dotNetPaymentInterfaceDemo
                 {"terminal_trace", Guid.NewGuid().ToString("N")},//机具交易流水号
                 {"terminal_time", DateTime.Now.ToString("yyyyMMddHHmmss")},
                 {"total_fee", "1"},
-                {"open_id", merchantno},
+                {"open_id", "xxxxxxxxxxxxxxxxx"},
             };
             param.Add("key_sign", Md5Encryption(param));
             string resultJson = HttpPost(url + "/pay/110/minipay", param);
@@ -263,7 +263,7 @@ namespace dotNetPaymentInterfaceDemo
                     reqStream.Write(data, 0, data.Length);
                     reqStream.Close();
                 }
-                HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
+                using HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
                 Stream stream = resp.GetResponseStream();
                 //获取响应内容
                 using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
