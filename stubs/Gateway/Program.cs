@@ -40,7 +40,17 @@ namespace Gateway
                 {
                     while (true)
                     {
-                        Answer(listener.GetContext(), tokens, seen);
+                        HttpListenerContext context;
+                        try
+                        {
+                            context = listener.GetContext();
+                        }
+                        catch (HttpListenerException)
+                        {
+                            // Stop closes the listener under a waiting GetContext before IsListening turns false.
+                            return;
+                        }
+                        Answer(context, tokens, seen);
                     }
                 }
                 catch when (!listener.IsListening)
