@@ -220,7 +220,6 @@ private static string HttpPost(string postUrl, ref Dictionary<string, string> di
     string result;
     try
     {
-        string text = string.Empty;
         var httpWebRequest = (HttpWebRequest)WebRequest.Create(postUrl);
         httpWebRequest.Method = "POST";
         // Timeout is in milliseconds, so the request waits up to 8 seconds for a response.
@@ -236,11 +235,10 @@ private static string HttpPost(string postUrl, ref Dictionary<string, string> di
         using var httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
         var responseStream = httpWebResponse.GetResponseStream();
         using var streamReader = new StreamReader(responseStream, Encoding.UTF8);
-        text = streamReader.ReadToEnd();
+        result = streamReader.ReadToEnd();
         httpWebResponse.Close();
         streamReader.Close();
         responseStream.Close();
-        result = text;
     }
     catch (Exception)
     {
